@@ -18,20 +18,10 @@ namespace CtrlCmmn
     public Label labelPicPath;
     public Button buttonCaptureLicence;
     public Button buttonCapturePicture;
-    int IPPort;
-    string UserName;
-    string UserPswd;
-    int videoChannel;
-    bool bSetAlarm;
 
     public FormPreview(string ip, int port, string Username, string Password, int VideoChannel, bool isSetAlarm)
     {
       IPAddr = ip;
-      IPPort = port;
-      UserName = Username;
-      UserPswd = Password;
-      videoChannel = VideoChannel;
-      bSetAlarm = isSetAlarm;
       Text = "预览 " + ip;
       ClientSize = new Size(820, 430);
       panelRealPlay = AddControl(new Panel { BackColor = Color.Black }, 10, 10, 480, 360);
@@ -45,6 +35,7 @@ namespace CtrlCmmn
       AddControl(new Label { ForeColor = Color.Red, Text = string.Join("\n", CErrorMsg.lstMsg) }, 10, 380, 800, 40);
       buttonCaptureLicence.Click += (sender, e) => m_Preview.CaptureLicence();
       buttonCapturePicture.Click += buttonCapturePicture_Click;
+      m_Preview = new HKCPreview(ip, port, Username, Password, panelRealPlay.Handle, VideoChannel, isSetAlarm);
     }
     T AddControl<T>(T control, int x, int y, int width, int height) where T : Control
     {
@@ -55,7 +46,6 @@ namespace CtrlCmmn
     protected override void OnLoad(EventArgs e)
     {
       base.OnLoad(e);
-      m_Preview = new HKCPreview(IPAddr, IPPort, UserName, UserPswd, panelRealPlay.Handle, videoChannel, bSetAlarm);
       lock (CtrlVars.lstPreview)
         CtrlVars.lstPreview.Add(this);
       m_Preview.Start();
