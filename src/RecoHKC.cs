@@ -103,6 +103,7 @@ namespace OneCard
           {
             threadStop = false;
             threadView = null;
+            Close();
             try
             {
               System.Threading.Thread.CurrentThread.Abort();
@@ -125,6 +126,11 @@ namespace OneCard
       // false.
       initOK = (lAlarmHandle != -1);
       threadView = null;
+      if (threadStop)
+      {
+        threadStop = false;
+        Close();
+      }
       try
       {
         System.Threading.Thread.CurrentThread.Abort();
@@ -156,6 +162,7 @@ namespace OneCard
             {
               threadStop = false;
               threadView = null;
+              Close();
               try
               {
                 System.Threading.Thread.CurrentThread.Abort();
@@ -205,10 +212,9 @@ namespace OneCard
         if (m_lRealHandle == -1)
           return false;
         bool suc = CHCNetSDK.NET_DVR_CapturePicture(m_lRealHandle, fileName);
-        // The pause keeps later captures from starting straight away; true is returned whatever
-        // the SDK call reported.
+        // The pause keeps later captures from starting straight away.
         Thread.Sleep(500);
-        return true;
+        return suc;
       }
     }
     public override void SetDVRTime()
@@ -248,8 +254,8 @@ namespace OneCard
     }
     public override void Close()
     {
-      // Only signals the worker thread; it stops at its next one-second check, so the handles
-      // below may be closed while it is still retrying.
+      // Signals the worker thread; it stops at its next check and releases what it obtained
+      // after this call.
       if (threadView != null)
         threadStop = true;
 
@@ -316,7 +322,7 @@ namespace OneCard
         CHCNetSDK.NET_DVR_Init();
       }
       catch
-      { CErrorMsg.Add("初始化摄像机SDK错误!");  }
+      { CErrorMsg.Add("初始化摄像机SDK错误!"); return; }
       IsInit = true;
     }
     public static void SetCallBack()

@@ -97,6 +97,9 @@ public class Tests
     form.buttonCapturePicture.PerformClick();
     Assert.Equal(File.ReadAllBytes(Path.Combine(sScene, "full.jpg")), File.ReadAllBytes(form.labelPicPath.Text));
     File.Delete(form.labelPicPath.Text);
+    File.Delete(Path.Combine(sScene, "full.jpg"));
+    form.buttonCapturePicture.PerformClick();
+    Assert.Equal("抓图失败", form.labelPicPath.Text);
     form.Close();
 
     HKCPreview noView = StartPreview("127.0.0.5", 0);
