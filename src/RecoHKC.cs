@@ -176,7 +176,7 @@ namespace OneCard
 
           if (lAlarmHandle == -1)
           {
-            uint dwErrorCode = CHCNetSDK.NET_DVR_GetLastError();
+            CHCNetSDK.NET_DVR_GetLastError();
             return;
           }
         }
@@ -201,7 +201,7 @@ namespace OneCard
         struSnapConfig.bySnapTimes = 1;
         struSnapConfig.dwSize = (uint)Marshal.SizeOf(struSnapConfig);
 
-        bool suc = CHCNetSDK.NET_DVR_ContinuousShoot(m_lUserID, ref struSnapConfig);
+        CHCNetSDK.NET_DVR_ContinuousShoot(m_lUserID, ref struSnapConfig);
       }
     }
 
