@@ -304,7 +304,7 @@ namespace OneCard
     static CHCNetSDK.MSGCallBack msgcallback = null;
     static bool IsInit = false;
     static bool IsSetCallBack = false; 
-    static IntPtr pUser = (IntPtr)0;
+    static IntPtr pUser = IntPtr.Zero;
     public static bool bInit { get { return IsInit; } }
     public static void Init()
     {
