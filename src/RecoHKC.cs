@@ -176,7 +176,7 @@ namespace OneCard
 
           if (lAlarmHandle == -1)
           {
-            CHCNetSDK.NET_DVR_GetLastError();
+            uint dwErrorCode = CHCNetSDK.NET_DVR_GetLastError();
             return;
           }
         }
